@@ -1,0 +1,10 @@
+namespace SyneTec.Core.Spelling;
+
+/// <summary>Script classification of a word under check.</summary>
+public enum ScriptType
+{
+    Unknown,
+    Latin,
+    Cyrillic,
+    Mixed,
+}

@@ -1,0 +1,8 @@
+namespace SyneTec.Core.Transliteration;
+
+public enum UzScript
+{
+    Cyrillic,
+    Latin,
+    Latin2026,
+}
