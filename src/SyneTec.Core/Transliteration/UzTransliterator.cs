@@ -22,13 +22,13 @@ namespace SyneTec.Core.Transliteration
                             uText.NormalizeText(text), false, excludeUrls);
                     if (to == UzScript.Latin2026)
                         return uText.ConvertTextWithExclusionsCore(
-                            uText.NormalizeText(text), false, excludeUrls, canonicalTutuq: true);
+                            uText.NormalizeText(text), false, excludeUrls, latin2026: true);
                     break;
                 case UzScript.Latin2026:
                     if (to == UzScript.Cyrillic)
                         return uText.ConvertTextWithExclusionsCore(
                             uText.NormalizeText(Latin2026.NormalizeLetters(text)), true, excludeUrls,
-                            canonicalTutuq: true);
+                            latin2026: true);
                     if (to == UzScript.Latin)
                         return Latin2026.ToLatin1995(Latin2026.NormalizeLetters(text), excludeUrls);
                     break;

@@ -9,12 +9,6 @@ using System.Xml;
 
 namespace SyneTec.Core.Documents
 {
-    public enum TemplateProblem
-    {
-        None, Empty, TooLarge, NotWord, Corrupt, Macros, ActiveX, OleObject, ForbiddenPart, ExternalTemplate,
-        ExternalContent, NetworkPath, BadLink
-    }
-
     /// <summary>
     /// Andoza ichini xavfsizlik nuqtai nazaridan tekshirish natijasi.
     /// </summary>
@@ -111,7 +105,7 @@ namespace SyneTec.Core.Documents
                         var ext = Path.GetExtension(lower);
                         bool isPrinterSettings = ext == ".bin" && lower.Contains("/printersettings/");
                         if (!isPrinterSettings && Array.IndexOf(ForbiddenExtensions, ext) >= 0)
-                            return TemplateInspection.Fail(ext == ".bin" ? TemplateProblem.OleObject : TemplateProblem.ForbiddenPart,
+                            return TemplateInspection.Fail(ext == ".bin" ? TemplateProblem.OleObject : TemplateProblem.ForbiddenFile,
                                 ext == ".bin"
                                     ? "Hujjat ichida OLE obyekt bor (masalan eski formula muharriri). Xavfsizlik uchun bunday fayllar qabul qilinmaydi — obyektni rasmga aylantirib qayta saqlang."
                                     : "Hujjat ichida ruxsat etilmagan fayl bor (" + ext + ").");
