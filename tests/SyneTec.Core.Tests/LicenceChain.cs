@@ -43,11 +43,10 @@ public static class Server
     public static readonly X509Certificate2 PackageCertificate = CreateCertificate(PackageKey);
     public static readonly ECDsa LicenceKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
-    public static Dictionary<string, ECParameters> TrustedKeys()
-    {
-        var publicKey = LicenceKey.ExportParameters(false);
-        return new Dictionary<string, ECParameters> { [LicenseCrypto.ComputeKeyId(publicKey)] = publicKey };
-    }
+    public static string LicenceKeyId => LicenseCrypto.ComputeKeyId(LicenceKey.ExportParameters(false));
+
+    public static Dictionary<string, ECParameters> TrustedKeys() =>
+        new Dictionary<string, ECParameters> { [LicenceKeyId] = LicenceKey.ExportParameters(false) };
 
     public static X509Certificate2 CreateCertificate(RSA key) =>
         new CertificateRequest("CN=SyneTec test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
@@ -76,7 +75,7 @@ public static class Server
         var now = DateTime.UtcNow;
         var payload = new LicensePayload
         {
-            KeyId = TrustedKeys().Keys.Single(),
+            KeyId = LicenceKeyId,
             LicenseId = "lic-1",
             Type = LicensePayload.TypeOnline,
             DeviceId = request.DeviceId,

@@ -55,7 +55,7 @@ public class LicenseTokenTests
     private static LicensePayload Payload(int version = LicensePayload.CurrentVersion) => new LicensePayload
     {
         Version = version,
-        KeyId = LicenseCrypto.ComputeKeyId(Server.LicenceKey.ExportParameters(false)),
+        KeyId = Server.LicenceKeyId,
         LicenseId = "lic-1",
         DeviceId = "dev-1",
         LeaseUntil = 2000000000,
