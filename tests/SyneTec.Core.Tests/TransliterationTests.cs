@@ -18,6 +18,14 @@ public class UzTransliteratorTests
     }
 
     [Fact]
+    public void Convert_KeepsNameInitialsInTitleCase()
+    {
+        Assert.Equal("Sh. Rashidov va Yo. Toshev",
+            UzTransliterator.Convert("Ш. Рашидов ва Ё. Тошев", UzScript.Cyrillic, UzScript.Latin));
+        Assert.Equal("SH. RASHIDOV", UzTransliterator.Convert("Ш. РАШИДОВ", UzScript.Cyrillic, UzScript.Latin));
+    }
+
+    [Fact]
     public void Convert_LeavesUrlAndEmailUntouched()
     {
         Assert.Equal("Сайт: https://gov.uz/oz ва почта info@gov.uz",

@@ -369,7 +369,7 @@ public class uText
                 }
                 else
                 {
-                    if (IsCyrillicAbbreviation(word) && !IsAllCapsContext(text, start, i))
+                    if ((IsCyrillicAbbreviation(word) || word.Length == 1) && !IsAllCapsContext(text, start, i))
                         sb.Append(AbbreviationToLatin(word, latin2026));
                     else
                         sb.Append(ConvertToLatinWithCasingCore(word, latin2026));
