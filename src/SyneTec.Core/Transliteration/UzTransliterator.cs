@@ -62,37 +62,37 @@ namespace SyneTec.Core.Transliteration
             if (string.IsNullOrWhiteSpace(direction)) return null;
             switch (direction.Trim().ToLowerInvariant())
             {
-                case "latin-to-cyrillic":
+                case TransliterationDirections.LatinToCyrillic:
                     return t => Convert(t, UzScript.Latin, UzScript.Cyrillic, excludeUrls);
-                case "cyrillic-to-latin":
+                case TransliterationDirections.CyrillicToLatin:
                     return t => Convert(t, UzScript.Cyrillic, UzScript.Latin, excludeUrls);
-                case "to-cyrillic":
+                case TransliterationDirections.ToCyrillic:
                     UzScript source = allowLatin2026 && Latin2026.DetectLatinVariant(sourceSample) == UzScript.Latin2026
                         ? UzScript.Latin2026 : UzScript.Latin;
                     return t => Convert(t, source, UzScript.Cyrillic, excludeUrls);
-                case "to-latin":
+                case TransliterationDirections.ToLatin:
                     return allowLatin2026
-                        ? (Func<string, string>)(t => ToLatin1995Any(t, excludeUrls))
+                        ? t => ToLatin1995Any(t, excludeUrls)
                         : t => Convert(t, UzScript.Cyrillic, UzScript.Latin, excludeUrls);
-                case "to-latin2026":
+                case TransliterationDirections.ToLatin2026:
                     return allowLatin2026
-                        ? (Func<string, string>)(t => ToLatin2026Any(t, excludeUrls))
+                        ? t => ToLatin2026Any(t, excludeUrls)
                         : null;
-                case "latin2026-to-cyrillic":
+                case TransliterationDirections.Latin2026ToCyrillic:
                     return allowLatin2026
-                        ? (Func<string, string>)(t => Convert(t, UzScript.Latin2026, UzScript.Cyrillic, excludeUrls))
+                        ? t => Convert(t, UzScript.Latin2026, UzScript.Cyrillic, excludeUrls)
                         : null;
-                case "cyrillic-to-latin2026":
+                case TransliterationDirections.CyrillicToLatin2026:
                     return allowLatin2026
-                        ? (Func<string, string>)(t => Convert(t, UzScript.Cyrillic, UzScript.Latin2026, excludeUrls))
+                        ? t => Convert(t, UzScript.Cyrillic, UzScript.Latin2026, excludeUrls)
                         : null;
-                case "latin-to-latin2026":
+                case TransliterationDirections.LatinToLatin2026:
                     return allowLatin2026
-                        ? (Func<string, string>)(t => Convert(t, UzScript.Latin, UzScript.Latin2026, excludeUrls))
+                        ? t => Convert(t, UzScript.Latin, UzScript.Latin2026, excludeUrls)
                         : null;
-                case "latin2026-to-latin":
+                case TransliterationDirections.Latin2026ToLatin:
                     return allowLatin2026
-                        ? (Func<string, string>)(t => Convert(t, UzScript.Latin2026, UzScript.Latin, excludeUrls))
+                        ? t => Convert(t, UzScript.Latin2026, UzScript.Latin, excludeUrls)
                         : null;
                 default: return null;
             }
