@@ -391,9 +391,7 @@ namespace SyneTec.Core.Documents
                         {
                             if (entry.FullName == "[Content_Types].xml")
                             {
-                                var txt = ReadText(entry)
-                                    .Replace("application/vnd.openxmlformats-officedocument.wordprocessingml.template.main" + "+xml",
-                                             "application/vnd.openxmlformats-officedocument.wordprocessingml.document.main" + "+xml");
+                                var txt = ReadText(entry).Replace(CtTemplate, CtDocument);
                                 var b = new UTF8Encoding(false).GetBytes(txt);
                                 os.Write(b, 0, b.Length);
                             }
