@@ -28,8 +28,8 @@ public static class TextFixer
             // ASCII double quote
             if (c == '\"')
             {
-                char? prev = i > 0 ? text[i - 1] : (char?)null;
-                char? next = i + 1 < text.Length ? text[i + 1] : (char?)null;
+                char? prev = i > 0 ? text[i - 1] : null;
+                char? next = i + 1 < text.Length ? text[i + 1] : null;
                 sb.Append(IsOpeningQuote(prev, next) ? '“' : '”');
                 continue;
             }

@@ -188,10 +188,10 @@ public class uText
 
             if (SpecialWordMap.MonthMap.TryGetValue(monthLatin.ToLowerInvariant(), out var cyr))
             {
-                bool addSoftJ = string.IsNullOrWhiteSpace(suffix) &&
-                                !(cyr.Item1 == "март" || cyr.Item1 == "май" || cyr.Item1 == "йил" || cyr.Item1 == "август");
+                bool addSoftSign = string.IsNullOrWhiteSpace(suffix) &&
+                                   !(cyr.kiril == "март" || cyr.kiril == "май" || cyr.kiril == "йил" || cyr.kiril == "август");
 
-                string result = cyr.Item1 + (addSoftJ ? "ь" : "") + suffix.ToLowerInvariant();
+                string result = cyr.kiril + (addSoftSign ? "ь" : "") + suffix.ToLowerInvariant();
                 return $"{day} {result}";
             }
 
@@ -209,7 +209,7 @@ public class uText
 
             if (SpecialWordMap.MonthMap.TryGetValue("yil", out var cyr))
             {
-                string result = cyr.Item1 + suffix.ToLowerInvariant();
+                string result = cyr.kiril + suffix.ToLowerInvariant();
                 return $"{year} {result}";
             }
 
@@ -230,10 +230,10 @@ public class uText
             {
                 // Date-insertion rule is context-free; skip month + ь for the
                 // month-homograph set to avoid "май" → "майь" and the like.
-                bool addSoftJ = string.IsNullOrWhiteSpace(suffix) &&
-                                !(cyr.Item1 == "март" || cyr.Item1 == "май" || cyr.Item1 == "йил" || cyr.Item1 == "август");
+                bool addSoftSign = string.IsNullOrWhiteSpace(suffix) &&
+                                   !(cyr.kiril == "март" || cyr.kiril == "май" || cyr.kiril == "йил" || cyr.kiril == "август");
 
-                return cyr.Item1 + (addSoftJ ? "ь" : "") + suffix.ToLowerInvariant();
+                return cyr.kiril + (addSoftSign ? "ь" : "") + suffix.ToLowerInvariant();
             }
 
             return match.Value;
@@ -273,9 +273,9 @@ public class uText
 
             foreach (var kvp in SpecialWordMap.MonthMap)
             {
-                if (kvp.Value.Item1.Equals(month, StringComparison.OrdinalIgnoreCase))
+                if (kvp.Value.kiril.Equals(month, StringComparison.OrdinalIgnoreCase))
                 {
-                    return $"{number}-{kvp.Value.Item2}{suffix}";
+                    return $"{number}-{kvp.Value.latinum}{suffix}";
                 }
             }
 
