@@ -37,7 +37,7 @@ namespace SyneTec.Core.Dictionaries
         }
 
         /// <summary>Kamida bitta manba alifbo uchun aff/dic bera oladimi.</summary>
-        public bool Has(SyneTec.Core.Spelling.ScriptType script)
+        public bool Has(ScriptType script)
         {
             return Resolve(script) != null;
         }

@@ -9,12 +9,12 @@ namespace SyneTec.Core.Dictionaries
     /// </summary>
     public sealed class FileDictionarySource : IDictionarySource
     {
-        private readonly SyneTec.Core.Spelling.SpellCheckerPaths _paths;
+        private readonly SpellCheckerPaths _paths;
 
         /// <summary>
         /// <paramref name="paths"/> xom fayl yo'llari (lotin va kirill).
         /// </summary>
-        public FileDictionarySource(SyneTec.Core.Spelling.SpellCheckerPaths paths)
+        public FileDictionarySource(SpellCheckerPaths paths)
         {
             _paths = paths ?? throw new ArgumentNullException("paths");
         }
@@ -25,12 +25,12 @@ namespace SyneTec.Core.Dictionaries
         /// <summary>
         /// <paramref name="script"/> alifbosi uchun aff VA dic fayllari mavjudmi.
         /// </summary>
-        public bool Has(SyneTec.Core.Spelling.ScriptType script)
+        public bool Has(ScriptType script)
         {
             switch (script)
             {
-                case SyneTec.Core.Spelling.ScriptType.Latin: return Exists(_paths.LatinAff) && Exists(_paths.LatinDic);
-                case SyneTec.Core.Spelling.ScriptType.Cyrillic: return Exists(_paths.CyrillicAff) && Exists(_paths.CyrillicDic);
+                case ScriptType.Latin: return Exists(_paths.LatinAff) && Exists(_paths.LatinDic);
+                case ScriptType.Cyrillic: return Exists(_paths.CyrillicAff) && Exists(_paths.CyrillicDic);
                 default: return false;
             }
         }
@@ -38,13 +38,13 @@ namespace SyneTec.Core.Dictionaries
         /// <summary><c>.aff</c> (morfologiya qoidalari) oqimi — fayldan.</summary>
         public Stream OpenAff(ScriptType script)
         {
-            return OpenRead(script == ScriptType.Latin ? (_paths.LatinAff) : (_paths.CyrillicAff));
+            return OpenRead(script == ScriptType.Latin ? _paths.LatinAff : _paths.CyrillicAff);
         }
 
         /// <summary><c>.dic</c> (lug'at so'zlari) oqimi — fayldan.</summary>
         public Stream OpenDic(ScriptType script)
         {
-            return OpenRead(script == ScriptType.Latin ? (_paths.LatinDic) : (_paths.CyrillicDic));
+            return OpenRead(script == ScriptType.Latin ? _paths.LatinDic : _paths.CyrillicDic);
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace SyneTec.Core.Dictionaries
         /// <summary>
         /// Alifbo uchun aff va dic bo'limlari bormi — ikkalasi ham kerak.
         /// </summary>
-        public bool Has(SyneTec.Core.Spelling.ScriptType script)
+        public bool Has(ScriptType script)
         {
             return _reader.HasSection(AffName(script)) && _reader.HasSection(DicName(script));
         }
@@ -60,7 +60,7 @@ namespace SyneTec.Core.Dictionaries
             return "paket v" + (_reader.DictVersion ?? "?");
         }
 
-        private static string AffName(ScriptType script) => script == ScriptType.Latin ? (DictionaryPackageFormat.SectionLatinAff) : (DictionaryPackageFormat.SectionCyrillicAff);
-        private static string DicName(ScriptType script) => script == ScriptType.Latin ? (DictionaryPackageFormat.SectionLatinDic) : (DictionaryPackageFormat.SectionCyrillicDic);
+        private static string AffName(ScriptType script) => script == ScriptType.Latin ? DictionaryPackageFormat.SectionLatinAff : DictionaryPackageFormat.SectionCyrillicAff;
+        private static string DicName(ScriptType script) => script == ScriptType.Latin ? DictionaryPackageFormat.SectionLatinDic : DictionaryPackageFormat.SectionCyrillicDic;
     }
 }

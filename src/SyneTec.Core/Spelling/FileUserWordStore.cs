@@ -31,11 +31,11 @@ namespace SyneTec.Core.Spelling
         }
 
         public string GetPath(ScriptType script) =>
-            System.IO.Path.Combine(_directory,
+            Path.Combine(_directory,
                 script == ScriptType.Cyrillic ? CyrillicFileName : LatinFileName);
 
         public string GetExclusionsPath(ScriptType script) =>
-            System.IO.Path.Combine(_directory,
+            Path.Combine(_directory,
                 script == ScriptType.Cyrillic ? CyrillicExcludedFileName : LatinExcludedFileName);
 
         public IEnumerable<string> Load(ScriptType script) => ReadWords(GetPathOrNull(script));
