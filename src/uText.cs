@@ -691,7 +691,7 @@ public class uText
 
     private static string MatchCasing(string source, string target)
     {
-        if (source.All(char.IsUpper))
+        if (source.Where(c => !IsApostrophe(c)).All(char.IsUpper))
             return target.ToUpperInvariant();
         if (char.IsUpper(source[0]))
             return char.ToUpperInvariant(target[0]) + target.Substring(1);

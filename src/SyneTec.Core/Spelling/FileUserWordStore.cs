@@ -113,6 +113,7 @@ namespace SyneTec.Core.Spelling
             {
                 EnsureDirectory();
 
+                var separator = "";
                 if (File.Exists(path))
                 {
                     foreach (var raw in File.ReadAllLines(path, Encoding.UTF8))
@@ -120,9 +121,11 @@ namespace SyneTec.Core.Spelling
                         if (string.Equals(BareWord(raw), word, StringComparison.Ordinal))
                             return;
                     }
+                    var existing = File.ReadAllText(path, Encoding.UTF8);
+                    if (existing.Length > 0 && !existing.EndsWith("\n")) separator = "\n";
                 }
 
-                File.AppendAllText(path, word + "\n", Encoding.UTF8);
+                File.AppendAllText(path, separator + word + "\n", Encoding.UTF8);
             }
             catch (Exception ex)
             {

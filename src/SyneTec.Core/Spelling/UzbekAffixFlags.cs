@@ -59,12 +59,12 @@ namespace SyneTec.Core.Spelling
                 case 'о':
                 case 'у':
                 case 'ё':
+                case 'ю':
                 case 'ў': return OuFinal;
                 case 'а':
                 case 'е':
                 case 'и':
                 case 'э':
-                case 'ю':
                 case 'я': return VowelFinal;
                 default: return ConsonantFinal;
             }
