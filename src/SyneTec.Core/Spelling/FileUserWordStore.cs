@@ -116,12 +116,12 @@ namespace SyneTec.Core.Spelling
                 var separator = "";
                 if (File.Exists(path))
                 {
-                    foreach (var raw in File.ReadAllLines(path, Encoding.UTF8))
+                    var existing = File.ReadAllText(path, Encoding.UTF8);
+                    foreach (var raw in existing.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None))
                     {
                         if (string.Equals(BareWord(raw), word, StringComparison.Ordinal))
                             return;
                     }
-                    var existing = File.ReadAllText(path, Encoding.UTF8);
                     if (existing.Length > 0 && !existing.EndsWith("\n")) separator = "\n";
                 }
 
